@@ -56,7 +56,6 @@ namespace MicroUpgrade
 			sp.DtrEnable=true;
 			sp.StopBits=StopBits.One;
 			sp.Parity=Parity.None;
-			sp.ReceivedBytesThreshold=1;
 			
 			time=new System.Threading.Timer(new System.Threading.TimerCallback(TimerProc));
 		    time.Change(-1,1000);	
