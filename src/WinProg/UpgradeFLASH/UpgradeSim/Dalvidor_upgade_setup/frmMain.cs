@@ -294,6 +294,9 @@ namespace MicroUpgrade
 				prog.StopBits = System.IO.Ports.StopBits.Two;
 			prog.Index = 1;
 			prog.ProgressBar = prgLog;
+			// la barra nascosta non ha ancora l'handle: lo creo nel thread della finestra, altrimenti
+			// sotto Mono lo crea il thread di programmazione e il secondo aggiornamento resta bloccato
+			IntPtr hPrgLog = prgLog.Handle;
 			prog.OnProg += new ProgEventHandler(prog_OnProg);
 
 			// creo il lettore audio
