@@ -90,6 +90,7 @@ namespace MicroUpgrade.Tests
 		public void Dispose()
 		{
 			p.Kill();
+			File.Delete(FileFlash);
 		}
 	}
 }
