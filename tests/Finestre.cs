@@ -89,7 +89,7 @@ namespace MicroUpgrade.Tests
 
 		public void Dispose()
 		{
-			p.Kill();
+			if (!p.HasExited) { p.Kill(); p.WaitForExit(); }
 			File.Delete(FileFlash);
 		}
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -19,7 +20,7 @@ namespace MicroUpgrade.Tests
 				Assert.True(bin.Length > 128 && bin.Length % 128 != 0);
 				for (int i = 0; i < 2; i++)
 				{
-					Assert.StartsWith("T", Finestre.Aggiorna(frm));
+					Assert.Equal("T", Finestre.Aggiorna(frm));
 					Assert.Equal("Aggiornamento eseguito con successo!", Finestre.Campo<Label>(frm, "lblLog").Text);
 					Assert.True(Finestre.Campo<Button>(frm, "btnProg").Enabled);
 				}
@@ -31,10 +32,10 @@ namespace MicroUpgrade.Tests
 		}
 
 		[Fact]
-		public void Aggiorna_PortaChiusaEVerificaErrata()
+		public void Aggiorna_PortaChiusaVerificaErrataESchedaStaccata()
 		{
 			frmMain frm = Finestre.Apri("/dev/porta_inesistente");
-			Assert.DoesNotContain("T", Finestre.Aggiorna(frm));
+			Assert.Equal("F", Finestre.Aggiorna(frm));
 			Assert.Equal("Errore apertura porta.", Finestre.Campo<Label>(frm, "lblLog").Text);
 			Assert.Equal(Color.DarkRed, Finestre.Campo<Label>(frm, "lblLog").ForeColor);
 			frm.Close();
@@ -47,6 +48,23 @@ namespace MicroUpgrade.Tests
 				Assert.True(Finestre.Campo<Button>(frm, "btnProg").Enabled);
 				frm.Close();
 			}
+
+			// la scheda si stacca prima di una scrittura (inizio programmazione) o durante un'attesa (reset):
+			// l'aggiornamento fallisce e il programma resta aperto
+			foreach (string strPasso in new[] { "Programmazione in corso...", "Reset..." })
+				using (Scheda scheda = new Scheda(""))
+				{
+					frm = Finestre.Apri(scheda.Porta);
+					Label lblLog = Finestre.Campo<Label>(frm, "lblLog");
+					lblLog.TextChanged += (s, e) => {
+						if (lblLog.Text != strPasso) return;
+						if (strPasso == "Reset...") ThreadPool.QueueUserWorkItem(o => { Thread.Sleep(500); scheda.Dispose(); });
+						else scheda.Dispose();
+					};
+					Assert.Equal("F", Finestre.Aggiorna(frm));
+					Assert.True(Finestre.Campo<Button>(frm, "btnProg").Enabled);
+					frm.Close();
+				}
 		}
 	}
 }

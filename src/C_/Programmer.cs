@@ -157,6 +157,7 @@ namespace MicroUpgrade
 					Label.Invoke(delSetForeColor, Color.DarkRed);
 					Label.Invoke(delSetText, "Errore apertura porta.");
 					if (h!=null) h(this,false);
+					return;
 				}
 			}
 			
@@ -268,6 +269,7 @@ namespace MicroUpgrade
 					Label.Invoke(delSetText, "Aggiornamento eseguito con successo!");
 					if (h!=null) h(this,true);
 			  	}
+				return;
 			}
 			else
 				sp.DtrEnable=true;
@@ -296,7 +298,7 @@ namespace MicroUpgrade
 			  	time.Change(3000,-1);
 			  	while(iStato== Programmer.StatoConnessione.Reset)
 			  	{
-			  		if(sp.BytesToRead>0){
+			  		if(BytesToRead()>0){
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 			  		}
@@ -344,11 +346,16 @@ namespace MicroUpgrade
 			if(sp.IsOpen) {
 				Label.Invoke(delSetText, "Inizializzazione in corso ...");
 				iStato=Programmer.StatoConnessione.Init;
-				sp.Write("U");
+				try {
+					sp.Write("U");
+				}
+				catch(Exception) {
+					iStato=Programmer.StatoConnessione.Error;
+				}
 			  	time.Change(2000,-1);
 			  	while(iStato== Programmer.StatoConnessione.Init)
 			  	{
-			  		if(sp.BytesToRead>0){
+			  		if(BytesToRead()>0){
 						String strRisposta=sp.ReadExisting();
 						if(strRisposta.Equals("U"))
 						{
@@ -383,7 +390,7 @@ namespace MicroUpgrade
 			  	while(iStato==Programmer.StatoConnessione.WaitRxData)
 			  	{
 					Application.DoEvents();
-			  		if(sp.BytesToRead>0){
+			  		if(BytesToRead()>0){
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if(sbRisposta.ToString().IndexOf("\r\n")==-1){
@@ -441,7 +448,7 @@ namespace MicroUpgrade
 				  	while(iStato==Programmer.StatoConnessione.Programming)
 				  	{
 				  		Application.DoEvents();
-				  		if(sp.BytesToRead>0){
+				  		if(BytesToRead()>0){
 							string strRisposta=sp.ReadExisting();
 							sbRisposta.Append(strRisposta);
 							if(sbRisposta.ToString().IndexOf(".\r\n")==-1)
@@ -513,7 +520,7 @@ namespace MicroUpgrade
 					while(iStato==Programmer.StatoConnessione.Verifing)
 					{
 						Application.DoEvents();
-						if(sp.BytesToRead>0){
+						if(BytesToRead()>0){
 							time.Change(3000,-1);
 							string strRisposta=sp.ReadExisting();
 							sbRisposta.Append(strRisposta);
@@ -592,7 +599,7 @@ namespace MicroUpgrade
 				while(iStato==Programmer.StatoConnessione.Reading)
 				{
 					Application.DoEvents();
-					if(sp.BytesToRead>0){
+					if(BytesToRead()>0){
 						time.Change(3000,-1);
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
@@ -629,7 +636,7 @@ namespace MicroUpgrade
 				while(iStato==Programmer.StatoConnessione.Reading)
 				{
 					Application.DoEvents();
-					if(sp.BytesToRead>0){
+					if(BytesToRead()>0){
 						time.Change(3000,-1);
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
@@ -677,7 +684,7 @@ namespace MicroUpgrade
 			  	while(iStato==Programmer.StatoConnessione.WaitRxData)
 			  	{
 			  		Application.DoEvents();
-			  		if(sp.BytesToRead>0){
+			  		if(BytesToRead()>0){
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if(sbRisposta.ToString().IndexOf(".\r\n")!=-1)
@@ -724,7 +731,7 @@ namespace MicroUpgrade
 			  	time.Change(3000,-1);
 		  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
 		  			Application.DoEvents();
-		  			if(sp.BytesToRead>0) {
+		  			if(BytesToRead()>0) {
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if(sbRisposta.ToString().IndexOf(".\r\n")!=-1) {
@@ -755,7 +762,7 @@ namespace MicroUpgrade
 				  	time.Change(3000,-1);
 			  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
 			  			Application.DoEvents();
-			  			if(sp.BytesToRead>0) {
+			  			if(BytesToRead()>0) {
 							string strRisposta=sp.ReadExisting();
 							sbRisposta.Append(strRisposta);
 							if(sbRisposta.ToString().IndexOf(".\r\n")!=-1) {
@@ -797,7 +804,7 @@ namespace MicroUpgrade
 				WriteComm(new Byte[] { 0x02, 0x00, 0x00, 0x03, 0x05 ,0x01 , 0x00});
 			  	time.Change(3000,-1);
 		  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
-		  			if(sp.BytesToRead>0) {
+		  			if(BytesToRead()>0) {
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if(sbRisposta.ToString().IndexOf(".\r\n")!=-1) {
@@ -827,7 +834,7 @@ namespace MicroUpgrade
 				WriteComm(new Byte[] { 0x03, 0x00, 0x00, 0x03, 0x06 ,0x00 , 0x00 , 0x00});
 			  	time.Change(3000,-1);
 		  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
-		  			if(sp.BytesToRead>0) {
+		  			if(BytesToRead()>0) {
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if(sbRisposta.ToString().IndexOf(".\r\n")!=-1) {
@@ -869,8 +876,22 @@ namespace MicroUpgrade
 			}
 			catch(Exception e) {
 				strLogTest=string.Format("##)Si è verificato il seguente errore: {0}", e.Message);
-				iStato=Programmer.StatoConnessione.StandBy;
+				iStato=Programmer.StatoConnessione.Error;
 				return null;
+			}
+		}
+
+		/// <summary>
+		/// Byte ricevuti da leggere; se la porta non risponde più (scheda staccata) la connessione va in errore.
+		/// </summary>
+		private int BytesToRead()
+		{
+			try {
+				return sp.BytesToRead;
+			}
+			catch(Exception) {
+				iStato=Programmer.StatoConnessione.Error;
+				return 0;
 			}
 		}
 

@@ -47,6 +47,7 @@ namespace MicroUpgrade
 		private bool bRecInProgress;
 		private bool bProgramInProgress;
 		private bool bStopPlay;
+		private bool bClose;
 		private MCIAudio mciplayer;
 
 		private Microsoft.Win32.RegistryKey rk;
@@ -309,6 +310,8 @@ namespace MicroUpgrade
 			if (bRecInProgress)
 			{
 				btnProg.PerformClick();
+				// la calibrazione suona nel thread della finestra, sotto questo evento: chiudo alla sua fine
+				if (mnuCalibrate.Checked) { bClose = true; e.Cancel = true; return; }
 				while (bRecInProgress)
 				{
 					Thread.Sleep(100);
@@ -474,6 +477,7 @@ namespace MicroUpgrade
 			else
 				btnProg.Text = "Rec Audio";
 			bStopPlay = false; bRecInProgress = false;
+			if (bClose) Close();
 		}
 
 		private void RecAudio()
