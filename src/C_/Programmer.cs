@@ -58,7 +58,7 @@ namespace MicroUpgrade
 			sp.Parity=Parity.None;
 			
 			time=new System.Threading.Timer(new System.Threading.TimerCallback(TimerProc));
-		    time.Change(-1,1000);	
+		    time.Change(Timeout.Infinite,1000);	
 		}
 		
 		public StopBits StopBits
@@ -139,7 +139,6 @@ namespace MicroUpgrade
 		{			
 			DelegateBoolParameter delProgBarVisible=new DelegateBoolParameter(ModifyVisibleStatus);
 			DelegateStringParameter delSetText=new DelegateStringParameter(SetText);
-			DelegateStringParameter delAddText=new DelegateStringParameter(AddText);
 			DelegateColorParameter delSetForeColor=new DelegateColorParameter(SetForeColor);
 			
 			Label.Invoke(delSetForeColor, Control.DefaultForeColor);
@@ -295,7 +294,7 @@ namespace MicroUpgrade
 				Label.Invoke(delSetText, "Reset...");
 				iStato=Programmer.StatoConnessione.Reset;
 				WriteComm(new byte[] {0x02, 0x00, 0x00, 0x03, 0x03, 0x00, 0x00});
-			  	time.Change(3000,-1);
+			  	time.Change(3000,Timeout.Infinite);
 			  	while(iStato== Programmer.StatoConnessione.Reset)
 			  	{
 			  		if(BytesToRead()>0){
@@ -311,14 +310,14 @@ namespace MicroUpgrade
 			  	if(!Init())
 					return false;
 			
-				time.Change(-1,1000);				
+				time.Change(Timeout.Infinite,1000);				
 				Label.Invoke(delSetText, "Start...");
 				iStato=Programmer.StatoConnessione.Reset;
 				WriteComm(new byte[] {0x04, 0x00, 0x00, 0x03, 0x03, 0x01, 0x00, 0x00, 0x00});
-				time.Change(3000,-1);
+				time.Change(3000,Timeout.Infinite);
 			  	while(iStato== Programmer.StatoConnessione.Reset)
 			  		Application.DoEvents();
-				time.Change(-1,1000);
+				time.Change(Timeout.Infinite,1000);
 				Label.Invoke(delAddText, " eseguito");
 				iStato=Programmer.StatoConnessione.StandBy;
 				return true;
@@ -331,10 +330,10 @@ namespace MicroUpgrade
 			DelegateStringParameter delSetText=new DelegateStringParameter(SetText);
 			Label.Invoke(delSetText, "Attendere...");
 			iStato=Programmer.StatoConnessione.Reset;
-		  	time.Change(pause,-1);
+		  	time.Change(pause,Timeout.Infinite);
 		  	while(iStato== Programmer.StatoConnessione.Reset)
 		  		Application.DoEvents();
-	  		time.Change(-1,1000);
+	  		time.Change(Timeout.Infinite,1000);
 	  		iStato=Programmer.StatoConnessione.StandBy;
 		}
 		
@@ -352,7 +351,7 @@ namespace MicroUpgrade
 				catch(Exception) {
 					iStato=Programmer.StatoConnessione.Error;
 				}
-			  	time.Change(2000,-1);
+			  	time.Change(2000,Timeout.Infinite);
 			  	while(iStato== Programmer.StatoConnessione.Init)
 			  	{
 			  		if(BytesToRead()>0){
@@ -365,7 +364,7 @@ namespace MicroUpgrade
 			  		}
 			  		Application.DoEvents();
 			  	}
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 					return true;
 			  	else
@@ -386,7 +385,7 @@ namespace MicroUpgrade
 				Label.Invoke(delSetText, "Cancellazione memoria in corso...");
 				iStato=Programmer.StatoConnessione.WaitRxData;
 				WriteComm(new byte[] {0x01, 0x00, 0x00, 0x03, 0x07, 0x00});
-			  	time.Change(3000,-1);
+			  	time.Change(3000,Timeout.Infinite);
 			  	while(iStato==Programmer.StatoConnessione.WaitRxData)
 			  	{
 					Application.DoEvents();
@@ -394,7 +393,7 @@ namespace MicroUpgrade
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if(sbRisposta.ToString().IndexOf("\r\n")==-1){
-							time.Change(10000,-1);
+							time.Change(10000,Timeout.Infinite);
 						}
 						else {
 			  				Label.Invoke(delAddText, " cancellata.");
@@ -402,7 +401,7 @@ namespace MicroUpgrade
 						}
 					}
 				}
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 					return true;
 			  	else {
@@ -444,7 +443,7 @@ namespace MicroUpgrade
 					buf[3]=0x00;
 					buf[buf.GetUpperBound(0)]=0x00;
 					WriteComm(buf);
-				  	time.Change(3000,-1);
+				  	time.Change(3000,Timeout.Infinite);
 				  	while(iStato==Programmer.StatoConnessione.Programming)
 				  	{
 				  		Application.DoEvents();
@@ -452,7 +451,7 @@ namespace MicroUpgrade
 							string strRisposta=sp.ReadExisting();
 							sbRisposta.Append(strRisposta);
 							if(sbRisposta.ToString().IndexOf(".\r\n")==-1)
-								time.Change(10000,-1);
+								time.Change(10000,Timeout.Infinite);
 							else 
 								iStato=Programmer.StatoConnessione.StandBy;
 						}
@@ -469,7 +468,7 @@ namespace MicroUpgrade
 				  		break;
 				  	}
 				}	
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 			  	{
 					ProgressBar.Invoke(delSetValue, maxValue);
@@ -516,12 +515,12 @@ namespace MicroUpgrade
 					buf[7]=(byte) ((progressivo+len-1)%256);
 					iStato=Programmer.StatoConnessione.Verifing;
 					string verifyCmd=WriteComm(buf);
-					time.Change(3000,-1);
+					time.Change(3000,Timeout.Infinite);
 					while(iStato==Programmer.StatoConnessione.Verifing)
 					{
 						Application.DoEvents();
 						if(BytesToRead()>0){
-							time.Change(3000,-1);
+							time.Change(3000,Timeout.Infinite);
 							string strRisposta=sp.ReadExisting();
 							sbRisposta.Append(strRisposta);
 							if ( sbRisposta.ToString().StartsWith(verifyCmd+"\r\n") ) 
@@ -529,10 +528,9 @@ namespace MicroUpgrade
 							
 							string strTmpRx = sbRisposta.ToString().Replace("\r\n","\n");					
 
-							string[] astrTmpRx=null;
-							astrTmpRx = strTmpRx.Split("\n".ToCharArray());
+							string[] astrTmpRx = strTmpRx.Split("\n".ToCharArray());
 							if ( astrTmpRx.Length == ( nByteToRead + 1 ) ) {
-								time.Change(-1,1000);
+								time.Change(Timeout.Infinite,1000);
 								//controllo stringa ricevuta x stringa inviata
 								for ( int t=0; t < astrTmpRx.Length-1; t++ )
 									astrTmpRx[t]=astrTmpRx[t].Remove(0,astrTmpRx[t].IndexOf("=")+1);
@@ -561,7 +559,7 @@ namespace MicroUpgrade
 						break;
 					}
 				}
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	ProgressBar.Invoke(delProgBarVisible, false);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 			  	{
@@ -587,7 +585,6 @@ namespace MicroUpgrade
 		private bool SoftwareVerify()
 		{
 			DelegateStringParameter delSetText=new DelegateStringParameter(SetText);
-			DelegateStringParameter delAddText=new DelegateStringParameter(AddText);
 			
 			if(sp.IsOpen) {
 				Label.Invoke(delSetText, "Verifica compatibilità sw...");
@@ -600,14 +597,14 @@ namespace MicroUpgrade
 				{
 					Application.DoEvents();
 					if(BytesToRead()>0){
-						time.Change(3000,-1);
+						time.Change(3000,Timeout.Infinite);
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if (sbRisposta.ToString().StartsWith(verifyCmd+"\r\n") ) 
 							sbRisposta.Replace(verifyCmd+"\r\n","");
 						
 						if(sbRisposta.ToString().IndexOf("\r\n")>=0) {
-							time.Change(-1,1000);
+							time.Change(Timeout.Infinite,1000);
 							string strRisposta1=sbRisposta.ToString().Replace("\r\n","");
 							strRisposta1=strRisposta1.Remove(0, strRisposta1.IndexOf("=")+1);
 							if(strRisposta1.Equals("FFFFFF"))
@@ -632,19 +629,19 @@ namespace MicroUpgrade
 				buf[7]=(byte) ((start+nByteToRead-1)%256);		
 				iStato=Programmer.StatoConnessione.Reading;
 				verifyCmd=WriteComm(buf);
-				time.Change(3000,-1);
+				time.Change(3000,Timeout.Infinite);
 				while(iStato==Programmer.StatoConnessione.Reading)
 				{
 					Application.DoEvents();
 					if(BytesToRead()>0){
-						time.Change(3000,-1);
+						time.Change(3000,Timeout.Infinite);
 						string strRisposta=sp.ReadExisting();
 						sbRisposta.Append(strRisposta);
 						if (sbRisposta.ToString().StartsWith(verifyCmd+"\r\n") ) 
 							sbRisposta.Replace(verifyCmd+"\r\n","");
 						
 						if(sbRisposta.ToString().IndexOf("\r\n")>=0) {
-							time.Change(-1,1000);
+							time.Change(Timeout.Infinite,1000);
 							string strRisposta1=sbRisposta.ToString().Replace("\r\n","");
 							strRisposta1=strRisposta1.Remove(0, strRisposta1.IndexOf("=")+1);
 							if(strRisposta1.Equals("4711397522"))
@@ -654,7 +651,7 @@ namespace MicroUpgrade
 						}
 					}
 				}		
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 					return true;
 			  	else 
@@ -680,7 +677,7 @@ namespace MicroUpgrade
 				buf[7]=end2;
 				WriteComm(buf);
 
-			  	time.Change(3000,-1);
+			  	time.Change(3000,Timeout.Infinite);
 			  	while(iStato==Programmer.StatoConnessione.WaitRxData)
 			  	{
 			  		Application.DoEvents();
@@ -692,10 +689,10 @@ namespace MicroUpgrade
 						else if (sbRisposta.ToString().IndexOf("\r\n")!=-1) 
 							iStato=Programmer.StatoConnessione.Error;
 			  			else
-							time.Change(10000,-1);
+							time.Change(10000,Timeout.Infinite);
 			  		}
 				}
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 			  	{
 					Label.Invoke(delAddText, " eseguito.");
@@ -728,7 +725,7 @@ namespace MicroUpgrade
 				Label.Invoke(delSetText, "Lettura stato BLJB...");
 				iStato=Programmer.StatoConnessione.WaitRxData;
 				WriteComm(new Byte[] { 0x02, 0x00, 0x00, 0x05, 0x0b ,0x00 ,0x00});
-			  	time.Change(3000,-1);
+			  	time.Change(3000,Timeout.Infinite);
 		  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
 		  			Application.DoEvents();
 		  			if(BytesToRead()>0) {
@@ -743,7 +740,7 @@ namespace MicroUpgrade
 			  		}
 				}
 			  	
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato!=Programmer.StatoConnessione.StandBy)
 			  	{
 					Label.Invoke(delAddText, " errore di esecuzione... esecuzione interrotta.");
@@ -759,7 +756,7 @@ namespace MicroUpgrade
 					Label.Invoke(delAddText, " rimozione BLJB...");
 					iStato=Programmer.StatoConnessione.WaitRxData;
 					WriteComm(new Byte[] { 0x03, 0x00, 0x00, 0x03, 0x0a,0x04 , 0x01, 0x00});
-				  	time.Change(3000,-1);
+				  	time.Change(3000,Timeout.Infinite);
 			  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
 			  			Application.DoEvents();
 			  			if(BytesToRead()>0) {
@@ -770,7 +767,7 @@ namespace MicroUpgrade
 							}
 			  			}
 					}
-				  	time.Change(-1,1000);
+				  	time.Change(Timeout.Infinite,1000);
 				  	if(iStato==Programmer.StatoConnessione.StandBy)
 				  	{
 						Label.Invoke(delAddText, " eseguito.");
@@ -788,8 +785,8 @@ namespace MicroUpgrade
 		private String ConvertToString(byte[] b, int _ipos, int _ilen) {
 			StringBuilder str=new StringBuilder();
 			for (int i = 0; i < _ilen; i++) {
-				string Performa = string.Format("{0:x2}",b[i+_ipos]);
-				str.Append(Performa.ToUpper());
+				string strByte = string.Format("{0:x2}",b[i+_ipos]);
+				str.Append(strByte.ToUpper());
 			}
 			return str.ToString();
 		}
@@ -802,7 +799,7 @@ namespace MicroUpgrade
 				Label.Invoke(delSetText, "Lock programma in corso...");
 				iStato=Programmer.StatoConnessione.WaitRxData;
 				WriteComm(new Byte[] { 0x02, 0x00, 0x00, 0x03, 0x05 ,0x01 , 0x00});
-			  	time.Change(3000,-1);
+			  	time.Change(3000,Timeout.Infinite);
 		  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
 		  			if(BytesToRead()>0) {
 						string strRisposta=sp.ReadExisting();
@@ -813,7 +810,7 @@ namespace MicroUpgrade
 						}
 			  		}
 				}
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 					return true;
 			  	else {
@@ -832,7 +829,7 @@ namespace MicroUpgrade
 				Label.Invoke(delSetText, "Reset BSB in corso... ");
 				iStato=Programmer.StatoConnessione.WaitRxData;
 				WriteComm(new Byte[] { 0x03, 0x00, 0x00, 0x03, 0x06 ,0x00 , 0x00 , 0x00});
-			  	time.Change(3000,-1);
+			  	time.Change(3000,Timeout.Infinite);
 		  		while(iStato==Programmer.StatoConnessione.WaitRxData) {
 		  			if(BytesToRead()>0) {
 						string strRisposta=sp.ReadExisting();
@@ -843,7 +840,7 @@ namespace MicroUpgrade
 						}
 		  			}
 				}
-			  	time.Change(-1,1000);
+			  	time.Change(Timeout.Infinite,1000);
 			  	if(iStato==Programmer.StatoConnessione.StandBy)
 					return true;
 			  	else {
@@ -865,11 +862,11 @@ namespace MicroUpgrade
 					Somma+=b[i];
 					Somma%=256;
 				}
-				b[b.Length-1]=(byte)((256-Somma));
+				b[b.Length-1]=(byte)(256-Somma);
 				
 				for (int i = 0; i < b.Length; i++) {
-					string Performa = string.Format("{0:x2}",b[i]);
-					str.Append(Performa.ToUpper());
+					string strByte = string.Format("{0:x2}",b[i]);
+					str.Append(strByte.ToUpper());
 				}
 				sp.Write(str.ToString());
 				return str.ToString();
@@ -897,7 +894,7 @@ namespace MicroUpgrade
 
 		private void TimerProc(object state)
 		{
-			time.Change(-1,1000);
+			time.Change(Timeout.Infinite,1000);
 			if(iStato!=Programmer.StatoConnessione.StandBy) {
 			  	if(iStato!=Programmer.StatoConnessione.Reset) {
 		  			DelegateColorParameter delSetForeColor=new DelegateColorParameter(SetForeColor);
