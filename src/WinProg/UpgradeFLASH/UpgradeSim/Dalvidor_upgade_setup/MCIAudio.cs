@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 
 namespace MicroUpgrade
 {
-	/// \brief Evento dell'audio: bState è il testo dell'errore MCI.
-	public delegate void MciEventHandler(object sender, string bState);
+	/// \brief Evento dell'audio: strState è il testo dell'errore MCI.
+	public delegate void MciEventHandler(object sender, string strState);
 
 	/// <summary>
 	/// Lettore dei file wav tramite i comandi stringa MCI di Windows (winmm.dll).

@@ -344,7 +344,6 @@ namespace MicroUpgrade
 			if (frm.DialogResult == DialogResult.OK)
 			{
 				_PortName = frm.PortName;
-				Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Dalvidor\Upgrade", true);
 				rk.SetValue("ComPort", _PortName);
 				lblPort.Text = String.Format("Porta {0}", _PortName);
 				prog.PortName = _PortName;
@@ -376,11 +375,11 @@ namespace MicroUpgrade
 
 		private void mnuOptions_Click(object sender, EventArgs e)
 		{
-			if ((MenuItem)sender == mnuRecAudio)
+			if (sender == mnuRecAudio)
 			{
 
 			}
-			else if ((MenuItem)sender == mnuFlashProgram)
+			else if (sender == mnuFlashProgram)
 			{
 
 			}
@@ -435,7 +434,6 @@ namespace MicroUpgrade
 		{
 			if (!bProgramInProgress) return;
 
-			Programmer prg = (Programmer)sender;
 			bProgramInProgress = false;
 			btnProg.Enabled = true;
 
@@ -533,9 +531,9 @@ namespace MicroUpgrade
             bRecInProgress = false; lblRecInfo.Hide();
 		}
 
-		private void mciplayer_OnEndPlay(object sender,string bState) 
+		private void mciplayer_OnEndPlay(object sender,string strState) 
 		{
-			lblLog.Text = bState;
+			lblLog.Text = strState;
 		}
 
         # region LoadMaster carica il file bin da trasmettere
